@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using Microsoft.MarketplaceServices.Ingestion.HardwareDomainData;
+
+namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
+{
+    public interface IOsDecorator
+    {
+        /// <summary>
+        /// Returns the set of operating systems that a section name with the given decorator
+        /// applies to.
+        /// </summary>
+        HashSet<SystemOperatingSystem> GetSupportedSystemOS(string name, string decorator);
+    }
+}
+namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
+{
+    public enum InfValidatorType
+    {
+        Normal,
+        
+        /// <summary>
+        /// Down Level means that the INF is restricted accordion to how the windows 10 engineers thought W10
+        /// should be restricted. Restricts on Providers and Universal Signing.
+        /// </summary>
+        DownlevelOnly,
+
+        /// <summary>
+        /// Restricts that only Universal Content is allowed.
+        /// </summary>
+        Universal
+    }
+}
