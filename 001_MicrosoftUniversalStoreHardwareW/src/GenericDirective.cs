@@ -36,8 +36,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
 
         public override string ToString()
         {
-            // Key starts as an empty string, so keyless lines print only when Key is set to null.
-            return (Key != null) ? string.Format("{0}={1}", Key, Value) : Value;
+            // A keyless line has an empty Key and prints its value alone.
+            return !string.IsNullOrEmpty(Key) ? string.Format("{0}={1}", Key, Value) : Value;
         }
 
         private string _key = string.Empty;

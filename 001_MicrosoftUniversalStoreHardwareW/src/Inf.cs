@@ -159,21 +159,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
             if (string.IsNullOrWhiteSpace(@string)) return @string;
             if (ResolvedStrings.ContainsKey(@string)) return ResolvedStrings[@string];
 
-            var match = VariableRegex.Match(@string);
-            if (match.Success && Strings.ContainsKey(match.Groups["variable"].Value))
-            {
-                // The string's value passes through Match.Result, so a "$" in it is treated as a
-                // substitution. The Replace call then puts that same value into every token, not
-                // only into the first one matched.
-                var resolved = match.Result(Strings[match.Groups["variable"].Value]);
-                resolved = VariableRegex.Replace(@string, resolved);
-                ResolvedStrings.Add(@string, resolved);
-                return resolved;
-            }
-            // Unresolvable input is cached as itself, so the regex lookup is not repeated for it.
-            ResolvedStrings.Add(@string, @string);
-
-            return @string;
+            // Each token is replaced by its own string, taken literally; unknown tokens stay.
+            var resolved = VariableRegex.Replace(@string, m => Strings.ContainsKey(m.Groups["variable"].Value) ? Strings[m.Groups["variable"].Value] : m.Value);
+            ResolvedStrings.Add(@string, resolved);
+            return resolved;
         }
 
         public GenericSection GetSection(string name)

@@ -26,7 +26,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
         {
             // Works out architecture, score and matching OS set once, so GetScore only has to
             // check set membership.
-            var o = GetSupportedOS<OS>(name, decorator, OperatingSystems.AllOSList);
+            var o = GetSupportedOS<OS>(name, decorator, MarketplaceServices.Ingestion.HardwareDomainData.OperatingSystems.AllOSList);
             Architecture = o.Item1;
             Score = o.Item2;
             OperatingSystems = o.Item3;
