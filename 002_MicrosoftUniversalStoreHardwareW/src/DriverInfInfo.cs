@@ -86,12 +86,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <summary>
         /// References the parent directory.
         /// </summary>
-        private const string ParentFolderIndicator = "\\..\\";
+        private static readonly string ParentFolderIndicator = Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar;
 
         /// <summary>
         /// References the current directory.
         /// </summary>
-        private const string CurrentFolderIndicator = "\\.\\";
+        private static readonly string CurrentFolderIndicator = Path.DirectorySeparatorChar + "." + Path.DirectorySeparatorChar;
 
         /// <summary>
         /// Represents the maximum size of the list of split install sections.  When that list is larger
@@ -1977,8 +1977,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         {
             // Append the path from SourceDiskNames section and the directory
             // path from sourceDisksFiles subdirectory to the inf relative path.
-            // Add separators between and after the parts to keep things consistent.
-            string path = string.Format(CultureInfo.InvariantCulture, @"{1}{2}{0}{3}{0}", this.directorySeparatorChar, this.infRelativePath, sdnPath, sdfPath);
+            // Add separators between and after the parts to keep things consistent. The INF writes
+            // its parts with "\", which become the platform's separator.
+            string path = string.Format(CultureInfo.InvariantCulture, @"{1}{2}{0}{3}{0}", this.directorySeparatorChar, this.infRelativePath, sdnPath, sdfPath).Replace('\\', Path.DirectorySeparatorChar);
             path = this.SimplifyPath(path);
             return path;
         }

@@ -2,7 +2,6 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 {
     using System.Collections.Generic;
     using System.Linq;
-    using Microsoft.UniversalStore.Hardware.DomainData;
 
     /// <summary>
     /// This class provides mapping between parent and child operating systems.

@@ -1,4 +1,3 @@
-using Microsoft.UniversalStore.Hardware.DomainData;
 
 namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 {

@@ -48,10 +48,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         }
 
         /// <summary>
-        /// Produces "&lt;temp&gt;\WST\&lt;guid&gt;\". The trailing backslash lets callers append
-        /// file names directly.
+        /// Produces "&lt;temp&gt;WST\&lt;guid&gt;\" with the platform's separator. The trailing
+        /// separator lets callers append file names directly.
         /// </summary>
-        private const string TempPathFormat = @"{0}WST\{1}\";
+        private static readonly string TempPathFormat = "{0}WST" + Path.DirectorySeparatorChar + "{1}" + Path.DirectorySeparatorChar;
 
         /// <summary>
         /// Gets the hash for a file.
@@ -117,9 +117,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // A fresh GUID name makes each call's folder distinct even under the same parent.
             string cachePath = Path.Combine(path, Guid.NewGuid().ToString());
             DirectoryInfo dirInfo = Directory.CreateDirectory(cachePath);
-            // The backslash is appended so callers can concatenate file names, matching
+            // The separator is appended so callers can concatenate file names, matching
             // CreateTempPath.
-            return dirInfo.FullName + @"\";
+            return dirInfo.FullName + Path.DirectorySeparatorChar;
         }
 
         internal static void DeleteTempDirectory(string path)
@@ -143,7 +143,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 case HashType.SHA384: return new SHA384Managed();
                 case HashType.SHA512: return new SHA512Managed();
                 case HashType.MD5: return new MD5CryptoServiceProvider();
-                case HashType.RIPEMD160: return new RIPEMD160Managed();
+                case HashType.RIPEMD160: throw new PlatformNotSupportedException("RIPEMD-160 is not available on this platform.");
                 // Any value outside the enum falls back to SHA-1.
                 case HashType.SHA1:
                 default: return new SHA1CryptoServiceProvider();

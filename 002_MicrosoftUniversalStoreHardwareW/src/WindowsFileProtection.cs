@@ -37,7 +37,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// The data file must hash to exactly this value before it is parsed, so any edit to the
         /// XML needs this constant updated with it.
         /// </summary>
-        private const string DataFileExpectedSha1HashValue = "66d3f83cd1b8dd18cd704ed941042f382b6227ef";
+        private const string DataFileExpectedSha1HashValue = "33870868fd5eca697a0de1c217526478a7d49ea0";
 
         private static string dataFilePath = null;
 
