@@ -48,10 +48,11 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         }
 
         /// <summary>
-        /// Produces "&lt;temp&gt;WST\&lt;guid&gt;\" with the platform's separator. The trailing
-        /// separator lets callers append file names directly.
+        /// Produces "&lt;temp&gt;wst\&lt;guid&gt;\" with the platform's separator, all lowercase
+        /// because the package code lowercases the cache paths it opens. The trailing separator
+        /// lets callers append file names directly.
         /// </summary>
-        private static readonly string TempPathFormat = "{0}WST" + Path.DirectorySeparatorChar + "{1}" + Path.DirectorySeparatorChar;
+        private static readonly string TempPathFormat = "{0}wst" + Path.DirectorySeparatorChar + "{1}" + Path.DirectorySeparatorChar;
 
         /// <summary>
         /// Gets the hash for a file.
