@@ -390,6 +390,13 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 catalogPath = catalog.Attributes["name"].Value;
                 operatingSystemList = OSUtility.ParseV2(catalog.Attributes["operatingSystems"].Value);
 
+                // A catalog element with no operating systems applies to none of the package's
+                // systems, so it is left out.
+                if (!operatingSystemList.Any())
+                {
+                    continue;
+                }
+
                 // The first time a catalog name is seen, the catalog object is created and given
                 // its package-wide attributes. Later nodes with the same name only add files to
                 // it.
@@ -489,8 +496,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     sb.Append(",2:10.0");
                 }
 
-                // This removes the leading comma. If no family matched, sb is empty and Remove
-                // throws ArgumentOutOfRangeException.
+                // This removes the leading comma.
                 sb.Remove(0, 1);
                 catalogFileInfo.Attributes.Add(new CatalogAttributeInfo("OSAttr", sb.ToString()));
 
@@ -655,7 +661,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 }
                 else
                 {
-                    var i = hardwareId.IndexOf(Path.DirectorySeparatorChar);
+                    var i = hardwareId.IndexOf('\\');
                     if (i > -1)
                     {
                         switch (hardwareId.Substring(0, i))
