@@ -691,12 +691,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     // ValidateSystemsEntries later requires exactly five.
                     if (this._items.Count == 5)
                     {
-                        throw new SubmissionBuilderException(ErrorCode.Not5SvvpCpks, "Each CPK must be from the same DTM controller");
+                        throw new SubmissionBuilderException(ErrorCode.Not5SvvpCpks, "More than 5 submission inventory items are not allowed");
                     }
 
                     if (testResults.Version != this._items[this._items.Count - 1].Version)
                     {
-                        throw new SubmissionBuilderException(ErrorCode.InconsistentSvvpCpks, "More than 5 submission inventory items are not allowed");
+                        throw new SubmissionBuilderException(ErrorCode.InconsistentSvvpCpks, "Each CPK must be from the same DTM controller");
                     }
 
                     if (testResults.OperatingSystem != this._items[this._items.Count - 1].OperatingSystem)
