@@ -44,27 +44,15 @@ namespace Microsoft.MarketplaceServices.Ingestion.HardwareDomainData
         public Version Version { get; internal set; }
 
         public ProductLine ProductLine { get; internal set; }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     public class SystemOperatingSystem : ICommonOS
     {
-        public string Name { get; internal set; }
-
         public Architecture Architecture { get; internal set; }
 
         public Version Version { get; internal set; }
 
         public ProductLine ProductLine { get; internal set; }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     public static class OperatingSystems
@@ -77,7 +65,7 @@ namespace Microsoft.MarketplaceServices.Ingestion.HardwareDomainData
 
     public static class SystemOperatingSystems
     {
-        public static readonly IEnumerable<SystemOperatingSystem> OSList = Releases.Data.Select(r => new SystemOperatingSystem { Name = r.Item1, Version = r.Item2, ProductLine = r.Item3, Architecture = r.Item4 }).ToArray();
+        public static readonly IEnumerable<SystemOperatingSystem> OSList = Releases.Data.Select(r => new SystemOperatingSystem { Version = r.Item2, ProductLine = r.Item3, Architecture = r.Item4 }).ToArray();
     }
 
     internal static class Releases

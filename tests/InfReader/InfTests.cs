@@ -169,10 +169,11 @@ Desc=""Gerät""
             IOsDecorator decorator = new OsDecorator();
 
             var servers = decorator.GetSupportedSystemOS("Models", "Models.NTamd64.10.0.0x3");
-            Assert.Equal(new[] { "Windows Server 2016 Amd64", "Windows Server 2019 Amd64", "Windows Server 2022 Amd64" }, servers.Select(o => o.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "10.0.14393", "10.0.17763", "10.0.20348" }, servers.Select(o => o.Version.ToString()).OrderBy(v => v));
+            Assert.True(servers.All(o => o.Architecture == Architecture.Amd64 && o.ProductLine == ProductLine.Server));
 
             var win81 = decorator.GetSupportedSystemOS("Models", "models.ntarm.6.3");
-            Assert.Equal(new[] { "Windows 8.1 Arm" }, win81.Select(o => o.Name));
+            Assert.Equal(new[] { new Version(6, 3, 9600) }, win81.Select(o => o.Version));
 
             var undecorated = decorator.GetSupportedSystemOS("Models", "Models");
             Assert.True(undecorated.All(o => o.Architecture == Architecture.X86));
