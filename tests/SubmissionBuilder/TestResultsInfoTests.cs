@@ -72,6 +72,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Tests.SubmissionBuilder
             if (fault == "no cabinet")
             {
                 cpk = _folder.Write("results.cpk", "not a cabinet");
+                Assert.Throws<FileNotFoundException>(() => new TestResultsInfo(Path.Combine(_folder.Path, "missing.cpk")));
             }
             else if (fault == "no SubmissionInfo.xml")
             {
@@ -96,7 +97,6 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Tests.SubmissionBuilder
 
             var ex = Assert.Throws<SubmissionBuilderException>(() => new TestResultsInfo(cpk));
             Assert.Equal(errorCode, ex.ErrorCode);
-            Assert.Throws<FileNotFoundException>(() => new TestResultsInfo(Path.Combine(_folder.Path, "missing.cpk")));
         }
 
         [Theory]
