@@ -1,6 +1,7 @@
 namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
 {
     using System;
+    using System.Globalization;
     using System.Linq;
 
     /// <summary>
@@ -13,10 +14,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
 
         internal DriverVer(GenericDirective directive)
         {
-            // A missing or unparseable date leaves Date as DateTime.MinValue, and no error is
-            // raised.
-            DateTime.TryParse(directive.Values.FirstOrDefault(), out _date);
-            var versionParam = directive.Values.Skip(1).FirstOrDefault();
+            // A missing DriverVer line or a missing or unparseable date leaves Date as
+            // DateTime.MinValue, and no error is raised. The date is month/day/year whatever the
+            // machine's culture.
+            var values = directive != null ? directive.Values : new string[0];
+            DateTime.TryParse(values.FirstOrDefault(), CultureInfo.InvariantCulture, DateTimeStyles.None, out _date);
+            var versionParam = values.Skip(1).FirstOrDefault();
 
             if (!string.IsNullOrWhiteSpace(versionParam))
             {

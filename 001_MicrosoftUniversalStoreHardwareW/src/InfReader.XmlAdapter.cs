@@ -410,7 +410,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
                             // the field is closed as it stands.
                             if (line.Length != 0)
                             {
-                                nextPositionForLastSignificantCharacter = 0;
+                                // The text gathered before the backslash stays significant, so a
+                                // field that the next line closes at once keeps it.
+                                nextPositionForLastSignificantCharacter = _fieldBuffer.Length;
                                 position = 0;
                                 lineFinished = false;
 

@@ -30,7 +30,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
             dynamic output = new ExpandoObject();
             if (string.IsNullOrWhiteSpace(path)) throw new ArgumentNullException("path");
 
-            var p = new Process {StartInfo = {FileName = "InfValidator.exe", Arguments = GetArguments(path, hasNoRS4andisDUA), UseShellExecute = false, RedirectStandardOutput = true}};
+            using var p = new Process {StartInfo = {FileName = "InfValidator.exe", Arguments = GetArguments(path, hasNoRS4andisDUA), UseShellExecute = false, RedirectStandardOutput = true}};
 
             p.Start();
 

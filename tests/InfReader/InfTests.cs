@@ -1,6 +1,7 @@
 namespace Microsoft.UniversalStore.HardwareWorkflow.Tests.InfReader
 {
     using System;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Text;
@@ -70,7 +71,11 @@ Desc=""Gerät""
         [Fact]
         public void LoadReadsVersionSectionsAndStrings()
         {
+            // DriverVer's month/day/year date is read the same under a day-first culture.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             var inf = Inf.Load(_folder.Write("widget.inf", WidgetInf));
+            CultureInfo.CurrentCulture = culture;
 
             Assert.Equal("$WINDOWS NT$", inf.Signature);
             Assert.Equal("Sample", inf.Class);
@@ -223,7 +228,7 @@ Desc=""Gerät""
         [Fact]
         public void InfReaderPresentsTheFileAsXml()
         {
-            var path = _folder.Write("widget.inf", "[Version]\r\nSignature=\"$WINDOWS NT$\"\r\n[Install]\r\nReboot\r\nA=1, \"two, three\"\r\n");
+            var path = _folder.Write("widget.inf", "[Version]\r\nSignature=\"$WINDOWS NT$\"\r\n[Install]\r\nReboot\r\nA=1, \"two, three\"\r\nB=one\\\r\n, two\r\n");
 
             using (var reader = new InfReader(path))
             {
@@ -234,6 +239,8 @@ Desc=""Gerät""
                 Assert.Equal(new[] { "Version", "Install" }, doc.SelectNodes("/inf/section/@name").Cast<XmlAttribute>().Select(a => a.Value));
                 Assert.Equal("Reboot", doc.SelectSingleNode("/inf/section[@name='Install']/item[1]/field").InnerText);
                 Assert.Equal(new[] { "1", "two, three" }, doc.SelectNodes("/inf/section[@name='Install']/item[@key='A']/field").Cast<XmlElement>().Select(f => f.InnerText.Trim()));
+                // A field continued with a backslash keeps its text when the next line starts a new field.
+                Assert.Equal(new[] { "one", "two" }, doc.SelectNodes("/inf/section[@name='Install']/item[@key='B']/field").Cast<XmlElement>().Select(f => f.InnerText.Trim()));
             }
         }
 
