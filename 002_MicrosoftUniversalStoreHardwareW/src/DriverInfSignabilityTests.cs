@@ -504,9 +504,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     {
                         for (var i = 1; i < item.ChildNodes.Count; i += 1)
                         {
-                            // "ntarm" also matches "ntarm64", so an inf with only ARM64
-                            // decorations passes the ARM check too.
-                            if (item.ChildNodes[i].InnerText.StartsWith("ntarm", StringComparison.OrdinalIgnoreCase))
+                            // "ntarm64" decorations are for ARM64, so they do not count here.
+                            if (item.ChildNodes[i].InnerText.StartsWith("ntarm", StringComparison.OrdinalIgnoreCase)
+                                && !item.ChildNodes[i].InnerText.StartsWith("ntarm64", StringComparison.OrdinalIgnoreCase))
                             {
                                 flagIsFound = true;
                                 break;

@@ -205,8 +205,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             foreach (XmlNode item in stringsSection.SelectNodes("item"))
             {
                 XmlAttribute keyAttribute = item.Attributes == null ? null : item.Attributes["key"];
-                // Key matching is case-sensitive, unlike most section lookups in the checks.
-                if (keyAttribute != null && string.Equals(keyAttribute.Value, tokenName, StringComparison.Ordinal))
+                // Key matching ignores case, as INF string keys do.
+                if (keyAttribute != null && string.Equals(keyAttribute.Value, tokenName, StringComparison.OrdinalIgnoreCase))
                 {
                     XmlNode field = item.SelectSingleNode("field");
                     if (field != null)

@@ -162,7 +162,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 // smaller.
                 if (OSUtility.Union(_operatingSystems, value).Count() != this._operatingSystems.Count)
                 {
-                    this._operatingSystems = value;
+                    // Group values are expanded into a set of this instance's own, as in the
+                    // constructor.
+                    this._operatingSystems = new HashSet<OperatingSystemsV2>(value.SelectMany(os => OSUtility.GetOperatingSystemList(os)));
 
                     // Processed INF data depends on the OS set, so the state saved after parsing
                     // is reloaded and processing reruns with the new set on next use.
@@ -664,7 +666,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     var i = hardwareId.IndexOf('\\');
                     if (i > -1)
                     {
-                        switch (hardwareId.Substring(0, i))
+                        switch (hardwareId.Substring(0, i).ToLowerInvariant())
                         {
                             case "pci":
                             case "1394":
@@ -702,12 +704,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     else
                     {
                         // A bare ID with no separator is rejected only when it is a
-                        // seven-character "*pnp..." or a six-character "pnp..." ID. Any other
-                        // length is accepted.
+                        // seven-character "pnp..." ID (a "*pnp..." ID arrives without its star)
+                        // or a six-character "pnp..." ID. Any other length is accepted.
                         switch (hardwareId.Length)
                         {
                             case 7:
-                                if (!hardwareId.StartsWith("*pnp", StringComparison.OrdinalIgnoreCase))
+                                if (!hardwareId.StartsWith("pnp", StringComparison.OrdinalIgnoreCase))
                                 {
                                     result = true;
                                 }

@@ -44,7 +44,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 { OSCode.WIN_2003_X86_0_0_2600, OperatingSystemsV2.WindowsServer2003X86 },
                 { OSCode.WIN_2003_64_0_0_2600, OperatingSystemsV2.WindowsServer2003X64 },
                 { OSCode.WIN_2003_Ia64_0_0_2600, OperatingSystemsV2.WindowsServer2003IA64 },
-                { OSCode.WIN_2003_X64_RS1, OperatingSystemsV2.WindowsServer2003X86 },
+                { OSCode.WIN_2003_X64_RS1, OperatingSystemsV2.WindowsServer2003X64 },
                 { OSCode.WIN_6_0, OperatingSystemsV2.WindowsVistaX86 },
                 { OSCode.WIN_6_0_AMD64, OperatingSystemsV2.WindowsVistaX64 },
                 { OSCode.WIN_6_0_SERVER_X86, OperatingSystemsV2.WindowsServer2008X86 },

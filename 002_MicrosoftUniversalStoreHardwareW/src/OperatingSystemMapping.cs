@@ -14,20 +14,23 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <returns>Returns a dictionary with parent operating system as key and child operating systems as value. </returns>
         public static Dictionary<OperatingSystemsV2, ISet<OperatingSystemsV2>> GetMapping()
         {
-            // The cache is filled on the first call when it is empty and then reused. The fill is
-            // not locked, so two threads that both find it empty can both add the same key and Add
-            // will throw.
-            if (!OsSetCache.Any())
+            // The cache is filled on the first call when it is empty and then reused. The check
+            // and the fill are locked, so a thread that finds the cache being filled waits for the
+            // whole map.
+            lock (OsSetCache)
             {
-                // Every key in the definition gets a fully flattened set; systems that only appear
-                // as children get no entry, so callers must treat a missing key as a single
-                // system.
-                foreach (var parentRootOS in OsMappingDefinition.Keys)
+                if (!OsSetCache.Any())
                 {
-                    // Each set is built once here. Because GetMapping hands out the cached sets
-                    // themselves, a caller that changes a returned set changes it for every later
-                    // caller.
-                    OsSetCache.Add(parentRootOS, GetFullOperatingSystemList(parentRootOS));
+                    // Every key in the definition gets a fully flattened set; systems that only appear
+                    // as children get no entry, so callers must treat a missing key as a single
+                    // system.
+                    foreach (var parentRootOS in OsMappingDefinition.Keys)
+                    {
+                        // Each set is built once here. Because GetMapping hands out the cached sets
+                        // themselves, a caller that changes a returned set changes it for every later
+                        // caller.
+                        OsSetCache.Add(parentRootOS, GetFullOperatingSystemList(parentRootOS));
+                    }
                 }
             }
 

@@ -524,9 +524,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
         internal void CreateSubmissionPackageProgress(CabinetStatus status, Object context)
         {
-            // If TotalFileBytes is zero the division gives NaN or infinity, and the cast to int is
-            // then undefined.
-            float percent = ((float)(status.FileBytesProcessed) / status.TotalFileBytes) * 100;
+            // When there are no bytes to cab at all, everything is done.
+            float percent = status.TotalFileBytes > 0 ? ((float)(status.FileBytesProcessed) / status.TotalFileBytes) * 100 : 100;
             String progress = "Creating the package: " + status.CurrentFileName + "...";
             SubmissionEventArgs args = new SubmissionEventArgs(0, 100, (int)percent, progress);
             if (this.CabbingStatus != null)
@@ -928,11 +927,27 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                         }
                         else
                         {
+                            // A package left open by an earlier failed run is closed before it is
+                            // replaced.
+                            if (this._items[i].Package != null)
+                            {
+                                this._items[i].Package.Close();
+                            }
                             this._items[i].Package = dpi;
                         }
 
                         if (os.Count > 0)
                         {
+                            // The packages opened so far are closed, so a failed test leaves no
+                            // cache behind.
+                            for (int j = 0; j <= i; j++)
+                            {
+                                if (this._items[j].Package != null)
+                                {
+                                    this._items[j].Package.Close();
+                                    this._items[j].Package = null;
+                                }
+                            }
                             throw new SubmissionBuilderException(ErrorCode.SignabilityFailed, "Signability failed", i, os, otherOS);
                         }
                     }

@@ -68,9 +68,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // FileShare.Read lets other readers keep the file open while it is hashed. Writers are
             // refused.
             using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 8192))
+            using (HashAlgorithm hasher = GetHasher(hashType))
             {
                 StringBuilder sb = new StringBuilder();
-                foreach (byte b in GetHasher(hashType).ComputeHash(fs))
+                foreach (byte b in hasher.ComputeHash(fs))
                 {
                     // Lowercase hex, two characters per byte. SHA-1 gives 40 characters and
                     // SHA-256 gives 64.

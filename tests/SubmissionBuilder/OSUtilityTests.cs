@@ -60,7 +60,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.Tests.SubmissionBuilder
             Assert.Equal(string.Empty, OperatingSystemsV2.AllWindows8.ToCatOSString());
 
             Assert.Equal(OperatingSystemsV2.Windows_v100_X64_RS5, OSFamilyTranslator.GetOSEnumByOSCode("win_10_1_rs5_x64"));
-            Assert.Equal(OperatingSystemsV2.WindowsServer2003X86, OSFamilyTranslator.GetOSEnumByOSCode("WIN_2003_X64_RS1"));
+            Assert.Equal(OperatingSystemsV2.WindowsServer2003X64, OSFamilyTranslator.GetOSEnumByOSCode("WIN_2003_X64_RS1"));
             Assert.Throws<ArgumentException>(() => OSFamilyTranslator.GetOSEnumByOSCode("WIN_99"));
             Assert.Throws<KeyNotFoundException>(() => OSFamilyTranslator.GetOSEnumByOSCode("999"));
         }

@@ -35,19 +35,19 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder.Util
                 // checked.
                 string output = process.StandardOutput.ReadToEnd();
 
-                // The missing-output check comes first, so the multi-file message below is
-                // examined only when a destination file exists.
+                // The multi-file message is examined first, because the tool creates no
+                // destination file for a multi-file cabinet.
+                // The output is uppercased so the match ignores the tool's casing.
+                if (output.ToUpper().Contains("DESTINATION DIRECTORY REQUIRED FOR A MULTI-FILE CAB"))
+                {
+                    throw new FileFormatException("We found an unsupported package type in your submission Filename: " + Path.GetFileName(sourceFilePath) + ". Please remove these file types and resubmit your package.");
+                }
+
                 if (!File.Exists(destFilePath))
                 {
                     // If expand.exe fails to create the destFilePath, throw an exception
                     string errorMessage = string.Format("File could not be copied due to an issue. Please check the file ({0}) in the driver submission as it may be corrupted.", Path.GetFileName(sourceFilePath));
                     throw new Exceptions.FileNotCopiedException(errorMessage);
-                }
-                
-                // The output is uppercased so the match ignores the tool's casing.
-                if (output.ToUpper().Contains("DESTINATION DIRECTORY REQUIRED FOR A MULTI-FILE CAB"))
-                {
-                    throw new FileFormatException("We found an unsupported package type in your submission Filename: " + Path.GetFileName(sourceFilePath) + ". Please remove these file types and resubmit your package.");
                 }
             }
         }   
