@@ -112,7 +112,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <summary>
         /// Resolves <c>%strings%</c> tokens in the contents of the inf file and in strings after processing
         /// </summary>
-        private DriverInfstringsUtility stringsUtility;
+        private DriverInfStringsUtility stringsUtility;
 
         /// <summary>
         /// The catalog file names keyed by full path containing the platforms supported by the catalog for installation
@@ -317,7 +317,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             this.defaultDestinationDirs = this.FindDestinationDirectory("defaultdestdir");
 
             // initialize the utility that resolves %strings% tokens
-            this.stringsUtility = new DriverInfstringsUtility(this.driverInfXml);
+            this.stringsUtility = new DriverInfStringsUtility(this.driverInfXml);
 
             // initialize INF path variables
             this.infRelativePath = this.driverInfXml.ParentNode.Attributes["path"].Value;
@@ -493,10 +493,10 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     formatString = "classinstall32{0}";
                     break;
                 case DriverInfInfo.InstallSectionType.DeviceDriver:
-                    formatString = EncodeForstringFormat(installSectionName) + "{0}";
+                    formatString = EncodeForStringFormat(installSectionName) + "{0}";
                     break;
                 case DriverInfInfo.InstallSectionType.DeviceDriverCoInstaller:
-                    formatString = EncodeForstringFormat(installSectionName) + "{0}.coinstallers";
+                    formatString = EncodeForStringFormat(installSectionName) + "{0}.coinstallers";
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("installSectionType", installSectionType, "Unexpected installation section type.");
@@ -510,7 +510,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// </summary>
         /// <param name="format">The text to escape.</param>
         /// <returns>The text with each brace doubled.</returns>
-        private static string EncodeForstringFormat(string format)
+        private static string EncodeForStringFormat(string format)
         {
             return format.Replace("{", "{{").Replace("}", "}}");
         }

@@ -404,7 +404,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             }
             else
             {
-                DriverInfstringsUtility infStringsUtility = new DriverInfstringsUtility(inf);
+                DriverInfStringsUtility infStringsUtility = new DriverInfStringsUtility(inf);
                 // Resolves tokens against every strings section, since a localized section can
                 // give DriverVer a different value.
                 System.Collections.Specialized.StringCollection driververAllStringsSection = infStringsUtility.ResolveTokens(driverver.FirstChild.InnerText, true);

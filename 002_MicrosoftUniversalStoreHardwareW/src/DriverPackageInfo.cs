@@ -1037,19 +1037,19 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         private StringCollection GetHardwareIds()
         {
             string tempString;
-            DriverInfstringsUtility driverInfstringsUtility;
+            DriverInfStringsUtility driverInfStringsUtility;
             var hardwareIds = new StringCollection();
             var modelSectionItemNodes = _driverPackageXml.SelectNodes("/driverPackage/file/inf/section[@type=\"models\"]/item");
 
             foreach (XmlNode infModelSectionItemNode in modelSectionItemNodes)
             {
-                driverInfstringsUtility = new DriverInfstringsUtility(infModelSectionItemNode.ParentNode.ParentNode);
+                driverInfStringsUtility = new DriverInfStringsUtility(infModelSectionItemNode.ParentNode.ParentNode);
 
                 // Item [#1] is the friendly name.
                 for (int i = 1; i < infModelSectionItemNode.ChildNodes.Count; i++)
                 {
                     tempString = infModelSectionItemNode.ChildNodes[i].InnerText.Replace("*", string.Empty);
-                    tempString = driverInfstringsUtility.ResolveTokens(tempString);
+                    tempString = driverInfStringsUtility.ResolveTokens(tempString);
 
                     if (DriverPackageInfo.IsHardwareIdValid(tempString) && !hardwareIds.Contains(tempString))
                     {

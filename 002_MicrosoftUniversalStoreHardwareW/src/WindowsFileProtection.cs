@@ -201,11 +201,11 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             return table;
         }
 
-        private static FileProtectionOperatingSystems ConvertToFileProtectionOperatingSystems(string osstring)
+        private static FileProtectionOperatingSystems ConvertToFileProtectionOperatingSystems(string osString)
         {
             // Enum.TryParse also accepts comma-separated flag names and numeric text, so one
             // element name can set several bits.
-            if (Enum.TryParse(osstring, true /*ignoreCase*/, out FileProtectionOperatingSystems result))
+            if (Enum.TryParse(osString, true /*ignoreCase*/, out FileProtectionOperatingSystems result))
             {
                 return result;
             }

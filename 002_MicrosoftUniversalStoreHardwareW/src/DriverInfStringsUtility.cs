@@ -8,7 +8,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
     /// <summary>
     /// Utility class to deal with the inf strings section and tokenized strings.
     /// </summary>
-    internal sealed class DriverInfstringsUtility
+    internal sealed class DriverInfStringsUtility
     {
         /// <summary>
         /// The default [Strings] section of the inf file.
@@ -18,9 +18,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// <summary>
         /// All [Strings] sections of the inf file, including the localized ones.
         /// </summary>
-        private XmlNodeList _allstringsSections;
+        private XmlNodeList _allStringsSections;
 
-        public DriverInfstringsUtility(XmlNode infXml)
+        public DriverInfStringsUtility(XmlNode infXml)
         {
             if (infXml == null)
             {
@@ -30,7 +30,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             this._stringsSection = infXml.SelectSingleNode("section[@name=\"strings\"]");
 
             // This is more efficient so the same xpath is not used over and over again.
-            this._allstringsSections = infXml.SelectNodes("section[starts-with(@name, \"strings\")]");
+            this._allStringsSections = infXml.SelectNodes("section[starts-with(@name, \"strings\")]");
         }
 
         /// <summary>
@@ -65,9 +65,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // Duplicate resolutions are dropped, so the count is the number of distinct results
             // rather than the number of sections; with no sections at all, the input comes back
             // unchanged.
-            if (allLanguages && this._allstringsSections.Count > 0)
+            if (allLanguages && this._allStringsSections.Count > 0)
             {
-                foreach (XmlNode item in this._allstringsSections)
+                foreach (XmlNode item in this._allStringsSections)
                 {
                     string stringResolved = ResolveTokens(value, item);
                     if (!strCollection.Contains(stringResolved))
