@@ -51,7 +51,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
             // The decorator has the form name[.arch[.major[.minor[.producttype[.x[.build]]]]]];
             // the part right after name is element 0, which is expected to be empty.
             Architecture lastArchitecture = Architecture.X86;
-            long os = 0;
+            long combinedScore = 0;
             HashSet<T> list = new HashSet<T>(osList);
             int score = 0;
 
@@ -155,8 +155,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
 
             // This puts number of supported OSes first (lower being better) then score, then build number
 
-            os = (((long)list.Count * 100 - score) * int.MaxValue) - buildNumber;
-            return Tuple.Create(lastArchitecture, os, list);
+            combinedScore = (((long)list.Count * 100 - score) * int.MaxValue) - buildNumber;
+            return Tuple.Create(lastArchitecture, combinedScore, list);
         }
 
         /// <summary>

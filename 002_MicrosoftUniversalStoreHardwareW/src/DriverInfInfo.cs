@@ -1856,7 +1856,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// </returns>
         private string CreateSourceDisksSectionXPath(ISet<OperatingSystemsV2> installSectionOperatingSystems, bool isSourceDisksFilesSection)
         {
-            bool andAmd64, andIA64, andX64, andARM, andARM64, andAll;
+            bool andAmd64, andIA64, andX86, andARM, andARM64, andAll;
             string sectionPrefix;
 
             if (isSourceDisksFilesSection)
@@ -1865,7 +1865,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 andARM = this.foundARMSdfSection;
                 andAmd64 = this.foundAmd64SdfSection;
                 andIA64 = this.foundIA64SdfSection;
-                andX64 = this.foundX86SdfSection;
+                andX86 = this.foundX86SdfSection;
                 andAll = this.foundSdfSection;
                 sectionPrefix = "sourcedisksfiles";
             }
@@ -1875,7 +1875,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 andARM = this.foundARMSdnSection;
                 andAmd64 = this.foundAmd64SdnSection;
                 andIA64 = this.foundIA64SdnSection;
-                andX64 = this.foundX86SdnSection;
+                andX86 = this.foundX86SdnSection;
                 andAll = this.foundSdnSection;
                 sectionPrefix = "sourcedisksnames";
             }
@@ -1931,7 +1931,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
             if (OSUtility.ContainsV2(installSectionOperatingSystems, OSUtility.GetOperatingSystemList(OperatingSystemsV2.AllX86)))
             {
-                if (andX64)
+                if (andX86)
                 {
                     sourceDisksSourcesXPath.Append("@name=\"");
                     sourceDisksSourcesXPath.Append(sectionPrefix);

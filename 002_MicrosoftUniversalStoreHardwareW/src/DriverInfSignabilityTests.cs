@@ -259,8 +259,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             {
                 // Child 0 is the install section, child 1 the hardware ID; a value made only of
                 // asterisks counts as empty.
-                var test = model.ChildNodes.Count > 1 ? model.ChildNodes[1].InnerText : string.Empty;
-                var compareWithoutWildcardPossibilities = test.Replace("*", string.Empty);
+                var hardwareId = model.ChildNodes.Count > 1 ? model.ChildNodes[1].InnerText : string.Empty;
+                var compareWithoutWildcardPossibilities = hardwareId.Replace("*", string.Empty);
                 if (compareWithoutWildcardPossibilities.Length == 0)
                 {
                     XmlAttribute attr = model.Attributes["key"];

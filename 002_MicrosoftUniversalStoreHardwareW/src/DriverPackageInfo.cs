@@ -590,11 +590,11 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             }
         }
 
-        private static void AppendDriverPackageXmlAttributes(XmlDocument _driverPackageXml, Collection<CatalogAttributeInfo> globalAttributes, Collection<CatalogAttributeInfo> fileAttributes, ListDictionary fileNameToFileAttributes)
+        private static void AppendDriverPackageXmlAttributes(XmlDocument driverPackageXml, Collection<CatalogAttributeInfo> globalAttributes, Collection<CatalogAttributeInfo> fileAttributes, ListDictionary fileNameToFileAttributes)
         {
             // This reads the first INF catalog node only. If there is none, infNode is null and
             // the loop below throws.
-            var infNode = _driverPackageXml.FirstChild.SelectSingleNode(Constants.XPathInfCatalogNode);
+            var infNode = driverPackageXml.FirstChild.SelectSingleNode(Constants.XPathInfCatalogNode);
             foreach (var infAttribute in Constants.GlobalInfAttributeToCatalogAttribute)
             {
                 var attrib = infNode.Attributes[infAttribute.Key];
@@ -607,7 +607,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     }
                 }
             }
-            var fileNodes = _driverPackageXml.SelectNodes("/driverPackage/file");
+            var fileNodes = driverPackageXml.SelectNodes("/driverPackage/file");
             foreach (XmlNode fileNode in fileNodes)
             {
                 var fileLevelAttribute = fileNode.Attributes["signatureAttribute"];
@@ -1036,7 +1036,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
         private StringCollection GetHardwareIds()
         {
-            string tempString;
+            string hardwareId;
             DriverInfStringsUtility driverInfStringsUtility;
             var hardwareIds = new StringCollection();
             var modelSectionItemNodes = _driverPackageXml.SelectNodes("/driverPackage/file/inf/section[@type=\"models\"]/item");
@@ -1048,12 +1048,12 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 // Item [#1] is the friendly name.
                 for (int i = 1; i < infModelSectionItemNode.ChildNodes.Count; i++)
                 {
-                    tempString = infModelSectionItemNode.ChildNodes[i].InnerText.Replace("*", string.Empty);
-                    tempString = driverInfStringsUtility.ResolveTokens(tempString);
+                    hardwareId = infModelSectionItemNode.ChildNodes[i].InnerText.Replace("*", string.Empty);
+                    hardwareId = driverInfStringsUtility.ResolveTokens(hardwareId);
 
-                    if (DriverPackageInfo.IsHardwareIdValid(tempString) && !hardwareIds.Contains(tempString))
+                    if (DriverPackageInfo.IsHardwareIdValid(hardwareId) && !hardwareIds.Contains(hardwareId))
                     {
-                        hardwareIds.Add(tempString);
+                        hardwareIds.Add(hardwareId);
                     }
                 }
             }

@@ -408,7 +408,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
         /// </summary>
         public bool LoadFile(String fileName)
         {
-            String driverPath, logId;
+            String logXPath, logId;
             TestResultsInfo ti;
 
             XmlDocument doc = new XmlDocument();
@@ -449,8 +449,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                         // This finds driver elements whose logs child holds a logId equal to this
                         // log's id. One log can therefore produce one entry for each driver that
                         // references it.
-                        driverPath = "logs[logId='" + logId + "']";
-                        node = drivers[i].SelectSingleNode(driverPath);
+                        logXPath = "logs[logId='" + logId + "']";
+                        node = drivers[i].SelectSingleNode(logXPath);
                         if (node != null)
                         {
                             driverPathNode = drivers[i].SelectSingleNode("path");
@@ -876,9 +876,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 }
             }
 
-            // os and otherOS are filled by TestSignability. The first check after that reads os,
-            // which is only set if a test has run in this pass.
-            List<String> os = null, otherOS = null;
+            // errors and warnings are filled by TestSignability. The first check after that reads
+            // errors, which is only set if a test has run in this pass.
+            List<String> errors = null, warnings = null;
             DriverPackageInfo dpi;
             for (int i = 0; i < this._items.Count; i++)
             {
@@ -918,7 +918,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                         {
                             dpi.SignabilityStatus -= new EventHandler<SubmissionEventArgs>(SignabilityProgress);
                             dpi.SignabilityStatus += new EventHandler<SubmissionEventArgs>(SignabilityProgress);
-                            dpi.TestSignability(out os, out otherOS);
+                            dpi.TestSignability(out errors, out warnings);
                         }
 
                         if (found)
@@ -936,7 +936,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                             this._items[i].Package = dpi;
                         }
 
-                        if (os.Count > 0)
+                        if (errors.Count > 0)
                         {
                             // The packages opened so far are closed, so a failed test leaves no
                             // cache behind.
@@ -948,7 +948,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                     this._items[j].Package = null;
                                 }
                             }
-                            throw new SubmissionBuilderException(ErrorCode.SignabilityFailed, "Signability failed", i, os, otherOS);
+                            throw new SubmissionBuilderException(ErrorCode.SignabilityFailed, "Signability failed", i, errors, warnings);
                         }
                     }
                 }
@@ -1626,8 +1626,8 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // This overwrites the package's operating system set, so the package is tested only
             // for the given override.
             driverPackage.OperatingSystems = osOverride;
-            List<String> os, otherOS;
-            return driverPackage.TestSignability(out os, out otherOS);
+            List<String> errors, warnings;
+            return driverPackage.TestSignability(out errors, out warnings);
         }
     }
 }
