@@ -1390,9 +1390,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                         operatingSystems = OSUtility.Union(operatingSystems, OSUtility.GetOperatingSystemList(OperatingSystemsV2.AllX86));
                     }
 
-                    // Members with value 0 are ignored, so a set containing only such members does
-                    // not list the section.
-                    if (operatingSystems.Any(os => (int)os != 0))
+                    // None members are ignored, so a set containing only None does not list the
+                    // section.
+                    if (operatingSystems.Any(os => os != OperatingSystemsV2.None))
                     {
                         installSectionNames.Add(installSectionNodes[0].Attributes["name"].Value);
                     }

@@ -251,7 +251,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // The progress total is 11 events for each INF plus 6 package-level tests. For
             // example, 2 INFs give 28, and the last loop event reports 27 before the final event
             // reports 28 of 28.
-            count = (infNodes.Count * 11) + 6;
+            count = (infNodes.Count * DriverInfSignabilityTests.Count) + DriverPackageSignabilityTests.Count;
             SignabilityEvent(0, current++, count, "Testing driver package...");
 
             DriverPackageSignabilityTests.InfInRoot(errors, _driverPackageXml);

@@ -135,9 +135,9 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
 
                WindowsFileProtection.FileProtectionOperatingSystems fpos =
                    WindowsFileProtection.Find(fileName);
-                // Zero means the file name is not protected on any operating system, so the
+                // None means the file name is not protected on any operating system, so the
                 // per-bit scan is skipped.
-                if ((ushort)fpos != 0)
+                if (fpos != WindowsFileProtection.FileProtectionOperatingSystems.None)
                 {
                     ISet<OperatingSystemsV2> fileOS = OSUtility.ParseV2(file.Attributes["operatingSystems"].Value);
 

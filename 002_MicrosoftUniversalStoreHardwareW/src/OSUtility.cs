@@ -70,94 +70,94 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                 return;
             }
 
-            if (os.Equals("Windows 2000", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows 2000", StringComparison.OrdinalIgnoreCase))
+            if (os.Equals(SubmissionInfoOperatingSystems.Windows2000, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.Windows2000, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.Windows2000);
-                osTranslated = "Windows 2000";
+                osTranslated = WQReadyOperatingSystems.Windows2000;
             }
-            else if (os.Equals("Windows XP", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows XP", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsXPx86, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsXPx86, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsXPX86);
-                osTranslated = "Windows XP";
+                osTranslated = WQReadyOperatingSystems.WindowsXPx86;
             }
-            else if (os.Equals("Windows XP x64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows XP x64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsXPx64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsXPx64, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsXPX64);
-                osTranslated = "Windows XP x64";
+                osTranslated = WQReadyOperatingSystems.WindowsXPx64;
             }
-            else if (os.Equals("Windows Server 2003", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Server 2003", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsServer2003x86, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsServer2003x86, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2003X86);
-                osTranslated = "Windows Server 2003";
+                osTranslated = WQReadyOperatingSystems.WindowsServer2003x86;
             }
-            else if (os.Equals("Windows Home Server", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Home Server", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsHomeServer, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsHomeServer, StringComparison.OrdinalIgnoreCase))
             {
                 // Home Server resolves to the same set as Windows Server 2003 x86 but keeps its
                 // own name in osTranslated.
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2003X86);
-                osTranslated = "Windows Home Server";
+                osTranslated = WQReadyOperatingSystems.WindowsHomeServer;
             }
-            else if (os.Equals("Windows Server 2003 x64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Server 2003 x64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsServer2003x64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsServer2003x64, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2003X64);
-                osTranslated = "Windows Server 2003 x64";
+                osTranslated = WQReadyOperatingSystems.WindowsServer2003x64;
             }
-            else if (os.Equals("Windows Server 2003 ia64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Server 2003 ia64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsServer2003ia64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsServer2003ia64, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2003IA64);
-                osTranslated = "Windows Server 2003 ia64";
+                osTranslated = WQReadyOperatingSystems.WindowsServer2003ia64;
             }
-            else if (os.Equals("Windows Vista Client", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Vista Client", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsVistax86, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsVistax86, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsVistaX86);
-                osTranslated = "Windows Vista Client";
+                osTranslated = WQReadyOperatingSystems.WindowsVistax86;
             }
-            else if (os.Equals("Windows Vista Client x64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Vista Client x64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsVistax64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsVistax64, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsVistaX64);
-                osTranslated = "Windows Vista Client x64";
+                osTranslated = WQReadyOperatingSystems.WindowsVistax64;
             }
-            else if (os.Equals("Windows Server 2008", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Server 2008", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsServer2008x86, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsServer2008x86, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2008X86);
-                osTranslated = "Windows Server 2008";
+                osTranslated = WQReadyOperatingSystems.WindowsServer2008x86;
             }
-            else if (os.Equals("Windows Server 2008 x64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Server 2008 x64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsServer2008x64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsServer2008x64, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2008X64);
-                osTranslated = "Windows Server 2008 x64";
+                osTranslated = WQReadyOperatingSystems.WindowsServer2008x64;
             }
-            else if (os.Equals("Windows Server 2008 ia64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Server 2008 ia64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsServer2008ia64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsServer2008ia64, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2008IA64);
-                osTranslated = "Windows Server 2008 ia64";
+                osTranslated = WQReadyOperatingSystems.WindowsServer2008ia64;
             }
-            else if (os.Equals("Windows 7 Client", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows 7 Client", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.Windows7x86, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.Windows7x86, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.Windows7X86);
-                osTranslated = "Windows 7 Client";
+                osTranslated = WQReadyOperatingSystems.Windows7x86;
             }
-            else if (os.Equals("Windows 7 Client x64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows 7 Client x64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.Windows7x64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.Windows7x64, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.Windows7X64);
-                osTranslated = "Windows 7 Client x64";
+                osTranslated = WQReadyOperatingSystems.Windows7x64;
             }
-            else if (os.Equals("Windows 7 Server x64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Server 2008 Release 2 x64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsServer2008R2x64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsServer2008R2x64, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2008R2X64);
-                osTranslated = "Windows Server 2008 Release 2 x64";
+                osTranslated = WQReadyOperatingSystems.WindowsServer2008R2x64;
             }
-            else if (os.Equals("Windows 7 Server ia64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Server 2008 Release 2 IA64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsServer2008R2ia64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsServer2008R2ia64, StringComparison.OrdinalIgnoreCase))
             {
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2008R2IA64);
-                osTranslated = "Windows Server 2008 Release 2 IA64";
+                osTranslated = WQReadyOperatingSystems.WindowsServer2008R2ia64;
             }
-            else if (os.Equals("Windows Server Solutions x64", StringComparison.OrdinalIgnoreCase) || os.Equals("Windows Server Solutions x64", StringComparison.OrdinalIgnoreCase))
+            else if (os.Equals(SubmissionInfoOperatingSystems.WindowsServerSolutionsx64, StringComparison.OrdinalIgnoreCase) || os.Equals(WQReadyOperatingSystems.WindowsServerSolutionsx64, StringComparison.OrdinalIgnoreCase))
             {
                 // Server Solutions shares the Windows Server 2008 R2 x64 set but reports its own
                 // name.
                 osEnum = GetOperatingSystemList(OperatingSystemsV2.WindowsServer2008R2X64);
-                osTranslated = "Windows Server Solutions x64";
+                osTranslated = WQReadyOperatingSystems.WindowsServerSolutionsx64;
             }
             else
             {

@@ -1445,7 +1445,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                 pNode = doc.SelectSingleNode(String.Format(
                                     CultureInfo.InvariantCulture,
                                     "/wqReady/osQualificationLevels/osQualificationLevel[@name='{0}']",
-                                    "Windows Server 2008 x64"));
+                                    WQReadyOperatingSystems.WindowsServer2008x64));
                                 // The copy under the Server 2008 name leaves out "Power Enabled".
                                 pNode.AppendChild(CreateAdditionalQualificationsNode(doc, testResults, true));
                             }
@@ -1455,7 +1455,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                                 pNode = doc.SelectSingleNode(String.Format(
                                     CultureInfo.InvariantCulture,
                                     "/wqReady/osQualificationLevels/osQualificationLevel[@name='{0}']",
-                                    "Windows Server 2008 ia64"));
+                                    WQReadyOperatingSystems.WindowsServer2008ia64));
                                 pNode.AppendChild(CreateAdditionalQualificationsNode(doc, testResults, true));
                             }
                         }
@@ -1550,18 +1550,18 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             //fix for AM64 OSes. We have 'Windows Server 2008 x64' in designer (not 'Windows Server 2008 R2 x64').
             if (this._items[0].IsCategoryEqualTo("Systems") && this._items[0].IsSubcategoryEqualTo("Server"))
             {
-                if (osQuals.ContainsKey("Windows Server 2008 Release 2 x64"))
+                if (osQuals.ContainsKey(WQReadyOperatingSystems.WindowsServer2008R2x64))
                 {
-                    OSQualificationLevel qual = osQuals["Windows Server 2008 Release 2 x64"];
+                    OSQualificationLevel qual = osQuals[WQReadyOperatingSystems.WindowsServer2008R2x64];
                     // A new object is created instead of sharing one, so later changes to one
                     // entry do not affect the other.
-                    osQuals["Windows Server 2008 x64"] = new OSQualificationLevel(qual.QualLevel, qual.IsDownLevel);
+                    osQuals[WQReadyOperatingSystems.WindowsServer2008x64] = new OSQualificationLevel(qual.QualLevel, qual.IsDownLevel);
                 }
                 
-                if (osQuals.ContainsKey("Windows Server 2008 Release 2 IA64"))
+                if (osQuals.ContainsKey(WQReadyOperatingSystems.WindowsServer2008R2ia64))
                 {
-                    OSQualificationLevel qual = osQuals["Windows Server 2008 Release 2 IA64"];
-                    osQuals["Windows Server 2008 ia64"] = new OSQualificationLevel(qual.QualLevel, qual.IsDownLevel);
+                    OSQualificationLevel qual = osQuals[WQReadyOperatingSystems.WindowsServer2008R2ia64];
+                    osQuals[WQReadyOperatingSystems.WindowsServer2008ia64] = new OSQualificationLevel(qual.QualLevel, qual.IsDownLevel);
                 }
             }
 
@@ -1575,17 +1575,17 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // down-level. They replace any level already stored under that name.
             if (OSUtility.ContainsV2(allOSesPassed, new HashSet<OperatingSystemsV2> { OperatingSystemsV2.Windows2000 }))
             {
-                osQuals["Windows 2000"] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
+                osQuals[WQReadyOperatingSystems.Windows2000] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
             }
 
             if (OSUtility.ContainsV2(allOSesPassed, new HashSet<OperatingSystemsV2> { OperatingSystemsV2.WindowsXPX86 }))
             {
-                osQuals["Windows XP"] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
+                osQuals[WQReadyOperatingSystems.WindowsXPx86] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
             }
 
             if (OSUtility.ContainsV2(allOSesPassed, new HashSet<OperatingSystemsV2> { OperatingSystemsV2.WindowsXPX64 }))
             {
-                osQuals["Windows XP x64"] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
+                osQuals[WQReadyOperatingSystems.WindowsXPx64] = new OSQualificationLevel(Constants.QualificationLevels[0], true);
             }
 
             return osQuals;
