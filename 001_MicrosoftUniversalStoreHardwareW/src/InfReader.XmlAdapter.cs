@@ -402,7 +402,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.InfReader
                                 line = string.Empty;
                             else
                             {
-                                line = line.Replace(_nullCharacter.ToString(), " ");
+                                line = line.Replace(_nullCharacter, " ");
                                 line = line.TrimStart();
                             }
 

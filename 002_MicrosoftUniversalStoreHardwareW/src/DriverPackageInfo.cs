@@ -175,7 +175,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     }
                     // The root XML attribute is kept in step with the set so that a later reload
                     // and processing see the new value.
-                    _driverPackageXml.FirstChild.Attributes["operatingSystems"].Value = OSUtility.ConvertToString(this._operatingSystems).ToString();
+                    _driverPackageXml.FirstChild.Attributes["operatingSystems"].Value = OSUtility.ConvertToString(this._operatingSystems);
                 }
             }
         }
@@ -1003,7 +1003,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     // Substring(1) drops the leading separator of the stored path, because
                     // _driverPackagePath already ends with one.
                     var filePath = _driverPackagePath + fileNodes[i].Attributes["path"].Value.Substring(1) + driverInfName;
-                    SignabilityEvent(0, i, fileNodes.Count, "Parsing INF: " + @filePath);
+                    SignabilityEvent(0, i, fileNodes.Count, "Parsing INF: " + filePath);
 
                     string driverInfContent;
                     if (DriverInfInfo.IsDriverInf(filePath, out driverInfContent))

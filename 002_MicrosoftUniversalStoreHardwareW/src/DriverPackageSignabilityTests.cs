@@ -152,7 +152,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                         {
                             // Isolates the single operating-system flag for this bit so each
                             // protected OS yields its own message.
-                            WindowsFileProtection.FileProtectionOperatingSystems currentFPOS = (WindowsFileProtection.FileProtectionOperatingSystems)(ushort)(1 << counter);
+                            WindowsFileProtection.FileProtectionOperatingSystems currentFPOS = (WindowsFileProtection.FileProtectionOperatingSystems)(1 << counter);
 
                             // The flag must apply to the driver's operating systems; a file with
                             // no operating systems of its own is not narrowed further and is still
@@ -227,7 +227,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             SignatureAttributes fileSignatureAttr = SignatureAttributes.None;
             var sectionNameNodes =
                 driverPackage.SelectNodes(
-                    string.Format(@"{0}[@name]", "/driverPackage/file/inf/section"));
+                    "/driverPackage/file/inf/section[@name]");
 
             foreach (System.Xml.XmlNode sectionNameNode in sectionNameNodes)
             {

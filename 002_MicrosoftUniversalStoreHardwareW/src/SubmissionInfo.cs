@@ -441,7 +441,7 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
                     logPath = node != null ? node.InnerText : String.Empty;
                     // Every log element must have an id attribute, or this throws and the load
                     // returns false.
-                    logId = logs[j].Attributes["id"].Value.ToString();
+                    logId = logs[j].Attributes["id"].Value;
                     drivers = doc.SelectNodes("wqReady/submissionDetails/drivers/driver");
 
                     for (int i = 0; i < drivers.Count; i++)
