@@ -729,22 +729,22 @@ namespace Microsoft.UniversalStore.HardwareWorkflow.SubmissionBuilder
             // A .nt catalog entry overrides the undecorated one as the fallback. Each
             // platform-specific entry overrides that fallback for its platform, and an empty value
             // leaves that platform without a catalog.
-            string catalogFileNode_NT_X86_IA64_AMD64 = catalogFileNT.Length == 0 ? catalogFile : catalogFileNT;
+            string fallbackCatalogFile = catalogFileNT.Length == 0 ? catalogFile : catalogFileNT;
 
             catalogFileNode = versionItem.SelectSingleNode("item[@key=\"catalogfile.ntx86\"]");
-            string catalogFileNTX86 = catalogFileNode == null ? catalogFileNode_NT_X86_IA64_AMD64 : catalogFileNode.FirstChild.InnerText;
+            string catalogFileNTX86 = catalogFileNode == null ? fallbackCatalogFile : catalogFileNode.FirstChild.InnerText;
 
             catalogFileNode = versionItem.SelectSingleNode("item[@key=\"catalogfile.ntia64\"]");
-            string catalogFileNTIA64 = catalogFileNode == null ? catalogFileNode_NT_X86_IA64_AMD64 : catalogFileNode.FirstChild.InnerText;
+            string catalogFileNTIA64 = catalogFileNode == null ? fallbackCatalogFile : catalogFileNode.FirstChild.InnerText;
 
             catalogFileNode = versionItem.SelectSingleNode("item[@key=\"catalogfile.ntamd64\"]");
-            string catalogFileNTAMD64 = catalogFileNode == null ? catalogFileNode_NT_X86_IA64_AMD64 : catalogFileNode.FirstChild.InnerText;
+            string catalogFileNTAMD64 = catalogFileNode == null ? fallbackCatalogFile : catalogFileNode.FirstChild.InnerText;
 
             catalogFileNode = versionItem.SelectSingleNode("item[@key=\"catalogfile.ntarm\"]");
-            string catalogFileNTARM = catalogFileNode == null ? catalogFileNode_NT_X86_IA64_AMD64 : catalogFileNode.FirstChild.InnerText;
+            string catalogFileNTARM = catalogFileNode == null ? fallbackCatalogFile : catalogFileNode.FirstChild.InnerText;
 
             catalogFileNode = versionItem.SelectSingleNode("item[@key=\"catalogfile.ntarm64\"]");
-            string catalogFileNTARM64 = catalogFileNode == null ? catalogFileNode_NT_X86_IA64_AMD64 : catalogFileNode.FirstChild.InnerText;
+            string catalogFileNTARM64 = catalogFileNode == null ? fallbackCatalogFile : catalogFileNode.FirstChild.InnerText;
 
             // dictionary of catalog file names mapped to sets of the operating systems they support per the INF
             Dictionary<string, ISet<OperatingSystemsV2>> catalogFileAndOperatingSystemsDictionary = new Dictionary<string, ISet<OperatingSystemsV2>>();
